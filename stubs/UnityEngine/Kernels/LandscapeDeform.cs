@@ -9,6 +9,7 @@ namespace UnityEngine
     {
         private const float Clearance = 1f;
 
+#pragma warning disable CS0649 // Filled from the operations buffer.
         private struct DeformOp
         {
             public Vector3 Centre;
@@ -19,6 +20,7 @@ namespace UnityEngine
             public float Strength;
             public float Sign;
         }
+#pragma warning restore CS0649
 
         public static void Deform(KernelContext k, int x, int y, int z)
         {
