@@ -13,7 +13,6 @@ internal static class Program
     private static int Main(string[] args)
     {
         bool webgl = args.Contains("--webgl");
-        Debug.Print = false;
         Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "udl-example" + (webgl ? "-webgl" : ""));
 
         // ---- Edit mode: the scene as a user sets it up in the editor.

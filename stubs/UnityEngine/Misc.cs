@@ -49,7 +49,7 @@ namespace UnityEngine
             info.CreateObject ??= () => Activator.CreateInstance(info.Type, true);
             foreach (FieldInfo field in info.Type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
             {
-                bool serialized = field.IsPublic ? !field.IsNotSerialized : field.GetCustomAttribute<SerializeField>() != null;
+                bool serialized = field.IsPublic ? (field.Attributes & FieldAttributes.NotSerialized) == 0 : field.GetCustomAttribute<SerializeField>() != null;
                 if (!serialized || field.IsInitOnly) continue;
                 JsonPropertyInfo property = info.CreateJsonPropertyInfo(field.FieldType, field.Name);
                 property.Get = field.GetValue;
