@@ -74,12 +74,6 @@ namespace UltimateDestructibleLandscape
                 gameObject.SetActive(false);
         }
 
-        private void OnDestroy()
-        {
-            if (_mesh != null)
-                DestroyObject(_mesh);
-        }
-
         private static void DestroyObject(Object target)
         {
             if (Application.isPlaying)
