@@ -39,6 +39,7 @@ namespace UltimateDestructibleLandscape.Tests
         {
             if (webgl) Application.platform = RuntimePlatform.WebGLPlayer;
             UnityHost.EnterPlayMode();
+            UnityHost.Step();
             StepUntil(() => Generator.IsGenerated);
         }
 
