@@ -28,9 +28,11 @@ namespace UltimateDestructibleLandscape.Tests
             float dug = TestScene.GroundY(-12f, -12f);
             Assert.True(float.IsNaN(dug) || dug < before - 2f, $"dug {dug} from {before}");
 
+            Assert.DoesNotContain(scene.Generator.ActiveChunks, c => c.Coord.y == 1);
             land.Fill(new Vector3(-12f, before + 2f, -12f), 2f);
             TestScene.StepUntil(() => !land.Deformer.HasPendingMeshRebuilds);
             Assert.True(TestScene.GroundY(-12f, -12f) > before + 2f);
+            Assert.Contains(scene.Generator.ActiveChunks, c => c.Coord == new Vector3Int(0, 1, 0));
 
             Assert.False(land.DigAlongRay(new Ray(new Vector3(0f, 50f, 0f), Vector3.up), 100f, -1f, ~0, out _));
             Assert.True(land.DigAlongRay(new Ray(new Vector3(-12f, 50f, -12f), Vector3.down), 100f, 1f, ~0, out RaycastHit hit));
