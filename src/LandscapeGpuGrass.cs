@@ -528,7 +528,7 @@ namespace UltimateDestructibleLandscape
 
             if (Time.unscaledTime >= _nextWebGlDigGrassUpdate)
             {
-                _nextWebGlDigGrassUpdate = Time.unscaledTime + 0.45f;
+                _nextWebGlDigGrassUpdate = Time.unscaledTime + WebGlLandscapeSupport.GrassDigUpdateInterval;
                 return false;
             }
 
