@@ -99,7 +99,7 @@ namespace UnityEditor
                 var chain = new List<Type>();
                 for (Type t = targetObject.GetType(); t != null && t.Assembly != typeof(Object).Assembly; t = t.BaseType) chain.Insert(0, t);
                 return chain.SelectMany(t => t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    .Where(f => !f.IsInitOnly && !f.IsNotSerialized && (f.IsPublic || f.IsDefined(typeof(SerializeField), true)))
+                    .Where(JsonUtility.IsSerialized)
                     .Select(f => new SerializedProperty(this, f));
             }
         }

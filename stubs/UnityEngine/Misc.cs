@@ -41,7 +41,11 @@ namespace UnityEngine
 
         public static T FromJson<T>(string json) => JsonSerializer.Deserialize<T>(json, Options);
 
-        /// <summary>Unity serializes public fields and [SerializeField] fields, not properties.</summary>
+        /// <summary>Stand-in only: Unity serializes public and [SerializeField] fields, not [NonSerialized] or readonly ones.</summary>
+        internal static bool IsSerialized(FieldInfo field) =>
+            !field.IsInitOnly && !field.IsDefined(typeof(NonSerializedAttribute)) && (field.IsPublic || field.IsDefined(typeof(SerializeField)));
+
+        /// <summary>Unity serializes fields, not properties.</summary>
         private static void SerializedFieldsOnly(JsonTypeInfo info)
         {
             if (info.Kind != JsonTypeInfoKind.Object) return;
@@ -49,8 +53,7 @@ namespace UnityEngine
             info.CreateObject ??= () => Activator.CreateInstance(info.Type, true);
             foreach (FieldInfo field in info.Type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
             {
-                bool serialized = field.IsPublic ? (field.Attributes & FieldAttributes.NotSerialized) == 0 : field.GetCustomAttribute<SerializeField>() != null;
-                if (!serialized || field.IsInitOnly) continue;
+                if (!IsSerialized(field)) continue;
                 JsonPropertyInfo property = info.CreateJsonPropertyInfo(field.FieldType, field.Name);
                 property.Get = field.GetValue;
                 property.Set = field.SetValue;
