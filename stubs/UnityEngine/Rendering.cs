@@ -111,20 +111,15 @@ namespace UnityEngine
 
         /// <summary>True only for properties the shader's Properties block declares.</summary>
         public bool HasProperty(int nameID) => shader != null && shader.Declares(nameID);
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
 
         public void SetFloat(int nameID, float value) => _floats[nameID] = value;
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public float GetFloat(int nameID) => _floats.TryGetValue(nameID, out float v) ? v : 0f;
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
 
         public void SetTexture(int nameID, Texture value) => _textures[nameID] = value;
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public Texture GetTexture(int nameID) => _textures.TryGetValue(nameID, out Texture t) ? t : null;
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
 
         public void SetBuffer(int nameID, ComputeBuffer value) => _buffers[nameID] = value;
-        public void SetBuffer(string name, ComputeBuffer value) => SetBuffer(Shader.PropertyToID(name), value);
 
         /// <summary>Stand-in only: the buffer bound under that id, or null.</summary>
         public ComputeBuffer GetBuffer(int nameID) => _buffers.TryGetValue(nameID, out ComputeBuffer b) ? b : null;
@@ -214,12 +209,6 @@ namespace UnityEngine
         {
             get { return (GradientColorKey[])_colorKeys.Clone(); }
             set { SetKeys(value, _alphaKeys); }
-        }
-
-        public GradientAlphaKey[] alphaKeys
-        {
-            get { return (GradientAlphaKey[])_alphaKeys.Clone(); }
-            set { SetKeys(_colorKeys, value); }
         }
 
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
@@ -332,7 +321,7 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Stand-in only: one recorded gizmo ("WireCube", "Sphere" or "WireSphere").</summary>
+    /// <summary>Stand-in only: one recorded gizmo ("WireCube" or "Sphere").</summary>
     public sealed class GizmoDraw
     {
         public string kind;
@@ -354,8 +343,5 @@ namespace UnityEngine
 
         public static void DrawSphere(Vector3 center, float radius) =>
             Draws.Add(new GizmoDraw { kind = "Sphere", center = center, radius = radius, color = color });
-
-        public static void DrawWireSphere(Vector3 center, float radius) =>
-            Draws.Add(new GizmoDraw { kind = "WireSphere", center = center, radius = radius, color = color });
     }
 }
