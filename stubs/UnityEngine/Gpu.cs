@@ -13,7 +13,7 @@ namespace UnityEngine
 {
     public enum ComputeBufferType { Default = 0, Raw = 1, Append = 2, Counter = 4, Constant = 8, Structured = 16, IndirectArguments = 256 }
 
-    public sealed class ComputeBuffer : IDisposable
+    public sealed class ComputeBuffer
     {
         internal byte[] _data;
         internal int _counter;
@@ -66,8 +66,6 @@ namespace UnityEngine
         }
 
         public void Release() => _data = null;
-
-        public void Dispose() => Release();
     }
 
     /// <summary>Stand-in only: names the project .compute file a static class is the CPU version of.</summary>
@@ -155,23 +153,12 @@ namespace UnityEngine
             return index;
         }
 
-        public bool HasKernel(string name) => _kernels.Contains(name);
-
-        public void GetKernelThreadGroupSizes(int kernelIndex, out uint x, out uint y, out uint z)
-        {
-            Vector3Int size = _groupSizes[kernelIndex];
-            x = (uint)size.x;
-            y = (uint)size.y;
-            z = (uint)size.z;
-        }
-
         public void SetBuffer(int kernelIndex, string name, ComputeBuffer buffer) => _buffers[(kernelIndex, name)] = buffer;
         public void SetBuffer(int kernelIndex, int nameID, ComputeBuffer buffer) => SetBuffer(kernelIndex, Shader.NameOfId(nameID), buffer);
         public void SetInt(string name, int value) => _values[name] = value;
         public void SetInt(int nameID, int value) => SetInt(Shader.NameOfId(nameID), value);
         public void SetFloat(string name, float value) => _values[name] = value;
         public void SetFloat(int nameID, float value) => SetFloat(Shader.NameOfId(nameID), value);
-        public void SetBool(string name, bool value) => _values[name] = value ? 1 : 0;
         public void SetVector(string name, Vector4 value) => _values[name] = value;
         public void SetVector(int nameID, Vector4 value) => SetVector(Shader.NameOfId(nameID), value);
         public void SetMatrix(string name, Matrix4x4 value) => _values[name] = value;
@@ -239,9 +226,9 @@ namespace UnityEngine.Rendering
 
 namespace Unity.Collections
 {
-    public struct NativeArray<T> : IDisposable where T : struct
+    public struct NativeArray<T> where T : struct
     {
-        private T[] _items;
+        private readonly T[] _items;
 
         internal NativeArray(T[] items)
         {
@@ -249,16 +236,9 @@ namespace Unity.Collections
         }
 
         public int Length => _items.Length;
-        public bool IsCreated => _items != null;
 
-        public T this[int index]
-        {
-            get => _items[index];
-            set => _items[index] = value;
-        }
+        public T this[int index] => _items[index];
 
         public T[] ToArray() => (T[])_items.Clone();
-
-        public void Dispose() => _items = null;
     }
 }

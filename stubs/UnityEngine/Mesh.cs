@@ -1,5 +1,6 @@
 // Stand-in for Unity's engine: meshes, their renderers and colliders, and a physics scene whose raycasts really
-// intersect rays with the triangles of every enabled MeshCollider (front faces only, as Unity's default).
+// intersect rays with the triangles of every enabled MeshCollider (front faces only, as Unity's default; this
+// project has no trigger colliders).
 using System;
 using System.Collections.Generic;
 using UnityEngine.Rendering;
@@ -119,8 +120,6 @@ namespace UnityEngine
             triangles.AddRange(_triangles);
         }
 
-        public int[] GetTriangles(int submesh) => triangles;
-
         /// <summary>Stand-in only: the world-space box around a local box under a transform.</summary>
         internal static Bounds ToWorld(Bounds local, Matrix4x4 localToWorld)
         {
@@ -137,24 +136,11 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-
-        public Mesh mesh
-        {
-            get => sharedMesh;
-            set => sharedMesh = value;
-        }
     }
 
     public class Renderer : Component
     {
-        public bool enabled { get; set; } = true;
         public Material sharedMaterial { get; set; }
-
-        public Material material
-        {
-            get => sharedMaterial;
-            set => sharedMaterial = value;
-        }
 
         /// <summary>The world-space box around the mesh this renderer draws.</summary>
         public Bounds bounds
@@ -179,15 +165,12 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
     }
 
     public sealed class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
         public bool convex { get; set; }
-
-        public Bounds bounds => sharedMesh == null ? default : Mesh.ToWorld(sharedMesh.bounds, transform.localToWorldMatrix);
     }
 
     public struct RaycastHit
@@ -196,8 +179,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; set; }
-        public int triangleIndex { get; set; }
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public static class Physics
@@ -217,7 +198,7 @@ namespace UnityEngine
         {
             hitInfo = default;
             bool found = false;
-            foreach (RaycastHit hit in CastAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction))
+            foreach (RaycastHit hit in CastAll(origin, direction, maxDistance, layerMask))
             {
                 if (!found || hit.distance < hitInfo.distance) hitInfo = hit;
                 found = true;
@@ -229,7 +210,7 @@ namespace UnityEngine
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             int count = 0;
-            foreach (RaycastHit hit in CastAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction))
+            foreach (RaycastHit hit in CastAll(origin, direction, maxDistance, layerMask))
             {
                 if (count == results.Length) break;
                 results[count++] = hit;
@@ -237,10 +218,7 @@ namespace UnityEngine
             return count;
         }
 
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
-
-        private static IEnumerable<RaycastHit> CastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction triggers)
+        private static IEnumerable<RaycastHit> CastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask)
         {
             Vector3 dir = direction.normalized;
             foreach (GameObject go in UnityHost.SceneObjects.ToArray())
@@ -248,7 +226,7 @@ namespace UnityEngine
                 if (!go.activeInHierarchy || (layerMask & (1 << go.layer)) == 0) continue;
                 foreach (MeshCollider collider in go.GetComponents<MeshCollider>())
                 {
-                    if (!collider.enabled || collider.sharedMesh == null || (collider.isTrigger && triggers == QueryTriggerInteraction.Ignore)) continue;
+                    if (!collider.enabled || collider.sharedMesh == null) continue;
                     if (IntersectCollider(collider, origin, dir, maxDistance, out RaycastHit hit)) yield return hit;
                 }
             }
@@ -297,7 +275,7 @@ namespace UnityEngine
             int k = bestTriangle * 3;
             Vector3 wa = toWorld.MultiplyPoint3x4(v[tris[k]]);
             Vector3 normal = Vector3.Cross(toWorld.MultiplyPoint3x4(v[tris[k + 1]]) - wa, toWorld.MultiplyPoint3x4(v[tris[k + 2]]) - wa).normalized;
-            hit = new RaycastHit { point = origin + dir * best, normal = normal, distance = best, collider = collider, triangleIndex = bestTriangle };
+            hit = new RaycastHit { point = origin + dir * best, normal = normal, distance = best, collider = collider };
             return true;
         }
 
