@@ -54,7 +54,6 @@ namespace UnityEditor
     public abstract class PropertyDrawer
     {
         public PropertyAttribute attribute { get; internal set; }
-        public FieldInfo fieldInfo { get; internal set; }
 
         public virtual void OnGUI(Rect position, SerializedProperty property, GUIContent label)
         {
@@ -121,7 +120,6 @@ namespace UnityEditor
         object Value => Field.GetValue(serializedObject.targetObject);
         public bool boolValue => (bool)Value;
         public int intValue => Convert.ToInt32(Value);
-        public int enumValueIndex => Array.IndexOf(Enum.GetValues(Field.FieldType), Value);
 
         public SerializedPropertyType propertyType
         {
@@ -186,7 +184,6 @@ namespace UnityEditor
                 {
                     drawer = (PropertyDrawer)Activator.CreateInstance(DrawerType(attribute.GetType()));
                     drawer.attribute = attribute;
-                    drawer.fieldInfo = property.Field;
                 }
                 float height = drawer != null ? drawer.GetPropertyHeight(property, label) : EditorGUI.GetPropertyHeight(property, label, true);
                 var position = new Rect(0f, y, 300f, height);
