@@ -28,15 +28,6 @@ namespace UltimateDestructibleLandscape.Tests
     {
         private static Vector3[] Vertices(TestScene scene) => scene.Generator.ActiveChunks.SelectMany(c => c.Mesh.vertices).ToArray();
 
-        private static ShapeDensity UseShape(TestScene scene, Func<Vector3, float> shape)
-        {
-            var density = scene.Root.AddComponent<ShapeDensity>();
-            density.densityShader = scene.Root.GetComponent<NoiseDensityGenerator>().densityShader;
-            density.Shape = shape;
-            scene.Generator.SetDensityGenerator(density);
-            return density;
-        }
-
         [Fact]
         public void GenerateLandscapeBuildsGroundChunksWithCollidersAndTheWebGlPathMatches()
         {
@@ -70,7 +61,7 @@ namespace UltimateDestructibleLandscape.Tests
         public void MarchInterpolatesTheSurfaceAndWindsItOutOfTheGround()
         {
             var scene = new TestScene(1, 1, 9, 8f);
-            ShapeDensity density = UseShape(scene, p => 1.3f - p.y);
+            ShapeDensity density = scene.UseShape(p => 1.3f - p.y);
             scene.Land.GenerateLandscape();
             Mesh plane = scene.Generator.ActiveChunks.Single().Mesh;
             Assert.Equal(8u * 8u * 2u, plane.GetIndexCount(0) / 3);
@@ -93,7 +84,7 @@ namespace UltimateDestructibleLandscape.Tests
         public void EmptyChunksAreReleasedAndEditorRebuildsReuseChunksByCoord()
         {
             var scene = new TestScene(2, 2, 9, 8f);
-            UseShape(scene, p => -4f - p.y);
+            scene.UseShape(p => -4f - p.y);
             scene.Land.GenerateLandscape();
             Chunk[] all = scene.Root.GetComponentsInChildren<Chunk>(true);
             Assert.Equal(8, all.Length);

@@ -33,10 +33,7 @@ namespace UltimateDestructibleLandscape.Tests
         private static TestScene FlatGround(float slope, bool caves = true)
         {
             var scene = new TestScene(1, 1, 9, 16f);
-            var density = scene.Root.AddComponent<ShapeDensity>();
-            density.densityShader = scene.Root.GetComponent<NoiseDensityGenerator>().densityShader;
-            density.Shape = p => slope * p.x - p.y;
-            scene.Generator.SetDensityGenerator(density);
+            scene.UseShape(p => slope * p.x - p.y);
             UnityHost.SetField(AddGrass(scene), "removeGrassInCaves", caves);
             return scene;
         }

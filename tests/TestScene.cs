@@ -34,6 +34,16 @@ namespace UltimateDestructibleLandscape.Tests
 
         public MarchingCubesMeshGenerator Generator => Land.MeshGenerator;
 
+        /// <summary>Drives the landscape from a known density shape instead of the noise.</summary>
+        public ShapeDensity UseShape(Func<Vector3, float> shape)
+        {
+            var density = Root.AddComponent<ShapeDensity>();
+            density.densityShader = Root.GetComponent<NoiseDensityGenerator>().densityShader;
+            density.Shape = shape;
+            Generator.SetDensityGenerator(density);
+            return density;
+        }
+
         /// <summary>Press Play and run frames until the landscape is generated (several on the WebGL path).</summary>
         public void Play(bool webgl = false)
         {
