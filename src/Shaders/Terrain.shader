@@ -1,6 +1,6 @@
 // The terrain chunks' material. Colours each pixel from the height ramp that LandscapeColorRamp bakes, at the
-// pixel's height within the world's vertical span (boundsY), shifted by the surface slope times
-// normalOffsetWeight.
+// pixel's height within the landscape's vertical span (boundsY, in its own units), shifted by the surface slope
+// times normalOffsetWeight.
 Shader "Ultimate Destructible Landscape/Terrain"
 {
     Properties
@@ -26,7 +26,7 @@ Shader "Ultimate Destructible Landscape/Terrain"
             struct v2f
             {
                 float4 pos : SV_POSITION;
-                float3 worldPos : TEXCOORD0;
+                float3 objectPos : TEXCOORD0;
                 float3 worldNormal : TEXCOORD1;
             };
 
@@ -34,15 +34,15 @@ Shader "Ultimate Destructible Landscape/Terrain"
             {
                 v2f o;
                 o.pos = UnityObjectToClipPos(v.vertex);
-                o.worldPos = mul(unity_ObjectToWorld, v.vertex).xyz;
+                o.objectPos = v.vertex.xyz;
                 o.worldNormal = UnityObjectToWorldNormal(v.normal);
                 return o;
             }
 
             fixed4 frag(v2f i) : SV_Target
             {
-                // The world spans -boundsY/2 .. boundsY/2 around the landscape object.
-                float height01 = saturate(i.worldPos.y / boundsY + 0.5);
+                // The landscape spans -boundsY/2 .. boundsY/2 around its own origin, in its local units.
+                float height01 = saturate(i.objectPos.y / boundsY + 0.5);
                 float slope = 1 - saturate(normalize(i.worldNormal).y);
                 float t = saturate(height01 + slope * normalOffsetWeight);
                 return fixed4(tex2D(ramp, float2(t, 0.5)).rgb, 1);
