@@ -62,6 +62,22 @@ namespace UltimateDestructibleLandscape.Tests
         }
 
         [Fact]
+        public void ADeferredColliderBakeKeepsTheOldGroundUntilBakeColliderDeferred()
+        {
+            var scene = new TestScene();
+            scene.Play();
+            float before = TestScene.GroundY(2f, 2f);
+            var op = LandscapeDeformOperation.Carve(new Vector3(2f, before, 2f), 3f, 1f, 0.6f, 0f, 2f);
+            scene.Land.Deformer.LoadOperations(new[] { op });
+
+            scene.Generator.RebuildChunksIntersecting(new Bounds(scene.Generator.WorldToDensity(op.Center), op.WorldBounds.size), true);
+            Assert.Equal(before, TestScene.GroundY(2f, 2f));
+            foreach (Chunk chunk in scene.Generator.ActiveChunks) scene.Generator.BakeColliderDeferred(chunk);
+            float after = TestScene.GroundY(2f, 2f);
+            Assert.True(float.IsNaN(after) || after < before - 2f, $"{after} from {before}");
+        }
+
+        [Fact]
         public void DiggingIsSavedAfterTheDelayAndOnQuitAndRestoredOnStart()
         {
             var scene = new TestScene();

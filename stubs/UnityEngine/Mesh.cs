@@ -1,5 +1,5 @@
 // Stand-in for Unity's engine: meshes, their renderers and colliders, and a physics scene whose raycasts really
-// intersect rays with the triangles of every enabled MeshCollider (front faces only, as Unity's default; this
+// intersect rays with the triangles every enabled MeshCollider baked (front faces only, as Unity's default; this
 // project has no trigger colliders).
 using System;
 using System.Collections.Generic;
@@ -169,7 +169,27 @@ namespace UnityEngine
 
     public sealed class MeshCollider : Collider
     {
-        public Mesh sharedMesh { get; set; }
+        private Mesh _sharedMesh;
+        internal Vector3[] _bakedVertices = new Vector3[0];
+        internal int[] _bakedTriangles = new int[0];
+        internal Bounds _bakedBounds;
+
+        /// <summary>
+        /// The shape is baked on assignment, as in Unity: later changes to the Mesh reach the collider only when
+        /// it is assigned again. The Mesh replaces its arrays on every set, so keeping them is enough.
+        /// </summary>
+        public Mesh sharedMesh
+        {
+            get => _sharedMesh;
+            set
+            {
+                _sharedMesh = value;
+                if (value == null) return;
+                _bakedVertices = value._vertices;
+                _bakedTriangles = value._triangles;
+                _bakedBounds = value.bounds;
+            }
+        }
         public bool convex { get; set; }
     }
 
@@ -239,15 +259,14 @@ namespace UnityEngine
         private static bool IntersectCollider(MeshCollider collider, Vector3 origin, Vector3 dir, float maxDistance, out RaycastHit hit)
         {
             hit = default;
-            Mesh mesh = collider.sharedMesh;
             Matrix4x4 toWorld = collider.transform.localToWorldMatrix;
             Matrix4x4 toLocal = toWorld.inverse;
             Vector3 o = toLocal.MultiplyPoint3x4(origin);
             Vector3 d = toLocal.MultiplyVector(dir);
-            if (!RayHitsBox(mesh.bounds, o, d, maxDistance)) return false;
+            if (!RayHitsBox(collider._bakedBounds, o, d, maxDistance)) return false;
 
-            Vector3[] v = mesh._vertices;
-            int[] tris = mesh._triangles;
+            Vector3[] v = collider._bakedVertices;
+            int[] tris = collider._bakedTriangles;
             float best = maxDistance;
             int bestTriangle = -1;
             for (int i = 0; i + 2 < tris.Length; i += 3)

@@ -36,7 +36,7 @@ namespace UnityEngine
                     continue;
                 }
 
-                n = c.normalized;
+                n = c / MathF.Sqrt(Vector3.Dot(c, c));
                 if (n.y <= 0f || n.y < minNormalY)
                 {
                     continue;
