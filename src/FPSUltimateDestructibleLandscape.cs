@@ -83,7 +83,7 @@ namespace UltimateDestructibleLandscape
         [SerializeField, Min(0.1f)] private float defaultNoiseScale = 2f;
 
         [Tooltip("Name of the save file (standalone builds). Leave empty to build one automatically from the scene and object name. Set a fixed value if you want several objects to share one save.")]
-        [SerializeField] private string saveId = "saved_ls";
+        [SerializeField] private string saveId = "";
 
         private MarchingCubesMeshGenerator _meshGenerator;
         private LandscapeDeformer _deformer;

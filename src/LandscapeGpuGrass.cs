@@ -384,6 +384,12 @@ namespace UltimateDestructibleLandscape
 
         private void LateUpdate()
         {
+            // A WebGL dig update held back by the update interval is retried here once it is due.
+            if (_pendingDigActive && _rebuildRoutine == null && WebGlLandscapeSupport.IsWebGlPlayer)
+            {
+                OnTerrainMeshReady();
+            }
+
             DrawAll();
         }
 
@@ -1175,6 +1181,7 @@ namespace UltimateDestructibleLandscape
 
         /// <summary>
         /// Which camera grass distance is measured from: the explicit <see cref="lodCamera"/>, otherwise
+        /// the Scene view camera while editing (with <see cref="useSceneViewCameraInEditor"/>), otherwise
         /// <see cref="Camera.main"/>.
         /// </summary>
         private Camera ResolveLodCamera()
@@ -1183,6 +1190,14 @@ namespace UltimateDestructibleLandscape
             {
                 return lodCamera;
             }
+
+#if UNITY_EDITOR
+            var sceneView = UnityEditor.SceneView.lastActiveSceneView;
+            if (useSceneViewCameraInEditor && !Application.isPlaying && sceneView != null && sceneView.camera != null)
+            {
+                return sceneView.camera;
+            }
+#endif
 
             return Camera.main;
         }
@@ -1204,6 +1219,11 @@ namespace UltimateDestructibleLandscape
 
             if (grassMaterial != null)
             {
+                if (_ownsMaterial && _mat != null)
+                {
+                    SafeDestroy(_mat);
+                }
+
                 _mat = grassMaterial;
                 _ownsMaterial = false;
             }

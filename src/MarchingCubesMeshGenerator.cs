@@ -75,6 +75,25 @@ namespace UltimateDestructibleLandscape
             boundsSize = Mathf.Max(0.01f, boundsSize);
         }
 
+        /// <summary>
+        /// Unity stops coroutines when the object is deactivated, so the build loop is stopped here
+        /// in every case and OnEnable takes up what is still queued.
+        /// </summary>
+        private void OnDisable()
+        {
+            if (_asyncBuildRoutine != null)
+            {
+                StopCoroutine(_asyncBuildRoutine);
+                _asyncBuildRoutine = null;
+            }
+        }
+
+        private void OnEnable()
+        {
+            if (_asyncBuildQueue.Count > 0 || _asyncFullRegen)
+                _asyncBuildRoutine = StartCoroutine(AsyncBuildLoop());
+        }
+
         private void OnDestroy()
         {
             // Releases all four compute buffers; chunk objects are not touched here.
@@ -641,7 +660,8 @@ namespace UltimateDestructibleLandscape
         private IEnumerator BuildChunkAsync(Chunk chunk)
         {
             EnsureBuffers();
-            MeshCollider collider = PrepareColliderForRebuild(chunk, false);
+            // The collider keeps the old mesh while the readbacks are polled; ApplyChunkMesh swaps it.
+            MeshCollider collider = PrepareColliderForRebuild(chunk, true);
 
             DispatchChunkCompute(chunk);
             ComputeBuffer.CopyCount(_triangleBuffer, _triCountBuffer, 0);

@@ -24,6 +24,8 @@ namespace UltimateDestructibleLandscape.Tests
             var untouched = scene.Generator.ActiveChunks.Where(c => c.Coord.x == 2 && c.Coord.z == 2).ToDictionary(c => c, c => c.Mesh.vertices);
 
             land.Dig(new Vector3(-12f, before, -12f), 3f);
+            UnityHost.Step();
+            Assert.False(float.IsNaN(TestScene.GroundY(-12f, -12f)), "the ground stays solid while its chunk rebuilds");
             TestScene.StepUntil(() => !land.Deformer.HasPendingMeshRebuilds);
             float dug = TestScene.GroundY(-12f, -12f);
             Assert.True(float.IsNaN(dug) || dug < before - 2f, $"dug {dug} from {before}");
@@ -92,7 +94,7 @@ namespace UltimateDestructibleLandscape.Tests
             Assert.Single(saved);
             scene.Land.Dig(new Vector3(-2f, 0f, -2f));
             UnityHost.Quit();
-            LandscapeDestructionStore.TryLoad("saved_ls", out saved);
+            LandscapeDestructionStore.TryLoad(scene.Land.SaveId, out saved);
             Assert.Equal(2, saved.Count);
 
             var next = new TestScene();
@@ -109,6 +111,13 @@ namespace UltimateDestructibleLandscape.Tests
             LandscapeDestructionStore.Save(next.Land.SaveId, saved.Take(1).ToList());
             Assert.True(next.Land.LoadDestruction());
             Assert.Equal(1, next.Land.Deformer.OperationCount);
+
+            UnityHost.SceneName = "OtherScene";
+            var other = new TestScene();
+            Application.persistentDataPath = Path.GetDirectoryName(Path.GetDirectoryName(path));
+            other.Play();
+            UnityHost.SceneName = "SampleScene";
+            Assert.Equal(0, other.Land.Deformer.OperationCount);
         }
 
         [Fact]
@@ -125,7 +134,7 @@ namespace UltimateDestructibleLandscape.Tests
             scene.Play();
 
             Assert.Equal(1, scene.Land.Deformer.OperationCount);
-            Assert.Contains(Debug.Logs, l => l.type == LogType.Error && l.message.Contains("failed to load 'saved_ls'"));
+            Assert.Contains(Debug.Logs, l => l.type == LogType.Error && l.message.Contains($"failed to load '{scene.Land.SaveId}'"));
         }
     }
 }

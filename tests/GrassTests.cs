@@ -97,6 +97,13 @@ namespace UltimateDestructibleLandscape.Tests
             Assert.Equal(205, Drawn(-100f, 0f));
             Assert.Equal(0, Drawn(-160f, 0f));
             Assert.Equal(0, Drawn(-20f, 180f));
+
+            var sceneCamera = new GameObject("Scene Camera").AddComponent<Camera>();
+            sceneCamera.transform.position = new Vector3(0f, 2f, -20f);
+            UnityEditor.SceneView.lastActiveSceneView = new UnityEditor.SceneView { camera = sceneCamera };
+            Assert.Equal(512, Drawn(-20f, 180f));
+            UnityHost.SetField(scene.Root.GetComponent<LandscapeGpuGrass>(), "useSceneViewCameraInEditor", false);
+            Assert.Equal(0, Drawn(-20f, 180f));
         }
     }
 }

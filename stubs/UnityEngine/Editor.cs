@@ -1,6 +1,7 @@
 // Stand-in for Unity's editor: the property-drawer API (UnityEditor) that src/Editor/ scripts call, the
-// Rect and GUIContent they take, and a small Inspector (stand-in only) playing Unity's part: it walks a
-// component's serialized fields in order and draws each through its [CustomPropertyDrawer], if any.
+// Rect and GUIContent they take, the Scene view's camera, and a small Inspector (stand-in only) playing
+// Unity's part: it walks a component's serialized fields in order and draws each through its
+// [CustomPropertyDrawer], if any.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -102,6 +103,13 @@ namespace UnityEditor
                     .Select(f => new SerializedProperty(this, f));
             }
         }
+    }
+
+    /// <summary>The Scene view; none is open until the host (or a test) sets one with its camera.</summary>
+    public sealed class SceneView
+    {
+        public static SceneView lastActiveSceneView { get; set; }
+        public Camera camera { get; set; }
     }
 
     public class SerializedProperty
