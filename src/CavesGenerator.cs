@@ -271,10 +271,9 @@ namespace UltimateDestructibleLandscape
                 if (config == null) continue;
 
                 Vector3 start = spawnPoints[d];
-                // dir holds a position, not a direction: the surface hit moved down by startOffset
-                // for BelowSurface recipes and up by it otherwise, e.g. a hit at y 12 with offset
-                // 4 gives y 8 or y 16.
-                Vector3 dir = config.startPlacement == CaveStartPlacement.BelowSurface
+                // The surface hit moved down by startOffset for BelowSurface recipes and up by it
+                // otherwise, e.g. a hit at y 12 with offset 4 gives y 8 or y 16.
+                Vector3 startPosition = config.startPlacement == CaveStartPlacement.BelowSurface
                     ? start - Vector3.up * config.startOffset
                     : start + Vector3.up * config.startOffset;
 
@@ -283,7 +282,7 @@ namespace UltimateDestructibleLandscape
                 float yaw = Random.Range(-180f, 180f);
 
                 // Every digger gets the same constraints object and the same fixed 1/60 value.
-                digger.Dig(config, baked.Add, dir, yaw, constraints, 1f / 60f);
+                digger.Dig(config, baked.Add, startPosition, yaw, constraints, 1f / 60f);
 
                 if (verboseLogs)
                 {
@@ -356,7 +355,7 @@ namespace UltimateDestructibleLandscape
 
         private CaveDigConstraints BuildConstraints(MarchingCubesMeshGenerator gen, SurfaceHeightField surfaceField, float topY, float maxRayDist)
         {
-            var ctx = new CaveDigConstraints
+            var constraints = new CaveDigConstraints
             {
                 surfaceField = surfaceField,
                 terrainMask = terrainRaycastMask,
@@ -373,10 +372,10 @@ namespace UltimateDestructibleLandscape
             // it.
             float halfH = (gen.NumChunks.y * gen.BoundsSize) * 0.5f;
             float headroom = Mathf.Min(gen.BoundsSize, halfH * 0.5f);
-            ctx.minEmitY = o.y - halfH + headroom;
-            ctx.maxEmitY = o.y + halfH - headroom;
+            constraints.minEmitY = o.y - halfH + headroom;
+            constraints.maxEmitY = o.y + halfH - headroom;
 
-            return ctx;
+            return constraints;
         }
 
         /// <summary>

@@ -12,7 +12,7 @@ namespace UltimateDestructibleLandscape
     /// Two rules over the same attribute:
     ///
     ///  - Boolean source:  [ConditionalHide("showPropsGenerator", true)]   → visible when the source is true
-    ///  - Enum source:      [ConditionalHide("ag", (int)MyEnum.Custom)]     → visible when the source enum equals the index
+    ///  - Enum source:      [ConditionalHide("mode", (int)MyEnum.Custom)]   → visible when the source enum equals the index
     /// </summary>
     [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property,
         Inherited = true, AllowMultiple = false)]
