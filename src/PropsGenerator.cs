@@ -129,7 +129,7 @@ namespace UltimateDestructibleLandscape
             new Vector2(0.7071f, 0.7071f), new Vector2(-0.7071f, 0.7071f), new Vector2(0.7071f, -0.7071f), new Vector2(-0.7071f, -0.7071f),
         };
 
-    public FPSUltimateDestructibleLandscape Landscape => GetComponent<FPSUltimateDestructibleLandscape>();
+        public FPSUltimateDestructibleLandscape Landscape => GetComponent<FPSUltimateDestructibleLandscape>();
 
         /// <summary>
         /// Number of props currently spawned under this module. Cheap to call; read it from other code to
@@ -353,9 +353,9 @@ namespace UltimateDestructibleLandscape
             return true;
         }
 
-        private bool TryRaycastSurface(float x, float z, float topY, float maxRayDist, out RaycastHit hitPoint)
+        private bool TryRaycastSurface(float x, float z, float topY, float maxRayDist, out RaycastHit hit)
         {
-            hitPoint = default;
+            hit = default;
             var origin = new Vector3(x, topY, z);
 
             int mask = terrainRaycastMask.value != 0 ? terrainRaycastMask.value : ~0;
@@ -376,7 +376,7 @@ namespace UltimateDestructibleLandscape
                 if (_raycastScratch[i].distance < best)
                 {
                     best = _raycastScratch[i].distance;
-                    hitPoint = _raycastScratch[i];
+                    hit = _raycastScratch[i];
                     found = true;
                 }
             }
