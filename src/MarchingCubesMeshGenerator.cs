@@ -494,7 +494,7 @@ namespace UltimateDestructibleLandscape
             // axis, so 32 threads per axis. Spacing is 32/29, about 1.103.
             int numVoxelsPerAxis = numPointsPerAxis - 1;
             int numThreadsPerAxis = Mathf.CeilToInt(numVoxelsPerAxis / (float)ThreadGroupSize);
-            float pointSpacing = boundsSize / (numPointsPerAxis - 1);
+            float pointSpacing = boundsSize / numVoxelsPerAxis;
             Vector3 centre = CentreFromCoord(chunk.Coord);
             Vector3 worldBounds = (Vector3)numChunks * boundsSize;
 
@@ -697,8 +697,7 @@ namespace UltimateDestructibleLandscape
             }
 
             // Reads the bytes as 36-byte Triangle structs, matching TriangleStrideBytes.
-            var data = triRequest.GetData<Triangle>();
-            Triangle[] tris = data.ToArray();
+            Triangle[] tris = triRequest.GetData<Triangle>().ToArray();
             if (!ApplyChunkMesh(chunk, tris, numTris, collider, false))
                 ReleaseEmptyChunk(chunk);
         }
