@@ -608,7 +608,7 @@ namespace UltimateDestructibleLandscape
 
                 scatterCompute.SetBuffer(_cullKernel, MatricesId, d.matrixBuffer);
                 scatterCompute.SetInt(InstanceCountId, d.instanceCount);
-                int groups = Mathf.CeilToInt(d.instanceCount / 64f);
+                int groups = Mathf.CeilToInt(d.instanceCount / (float)ScatterGroupSize);
                 scatterCompute.Dispatch(_cullKernel, groups, 1, 1);
                 digBuf.Release();
             }
@@ -854,7 +854,7 @@ namespace UltimateDestructibleLandscape
             }
         }
 
-        private void AddCarves(System.Collections.Generic.IReadOnlyList<LandscapeDeformOperation> ops, float margin)
+        private void AddCarves(IReadOnlyList<LandscapeDeformOperation> ops, float margin)
         {
             if (ops == null)
             {
@@ -1065,11 +1065,11 @@ namespace UltimateDestructibleLandscape
 
             var meshRenderer = chunk.GetComponent<MeshRenderer>();
             Bounds bounds = meshRenderer != null ? meshRenderer.bounds : new Bounds(chunk.transform.position, Vector3.one);
-            float tune = Mathf.Max(baseWidth, baseHeight) * 2f;
-            bounds.Expand(new Vector3(tune, tune, tune));
+            float padding = Mathf.Max(baseWidth, baseHeight) * 2f;
+            bounds.Expand(new Vector3(padding, padding, padding));
 
             var digBuf = BindDigSpheresForChunk(bounds, _scatterKernel);
-            int groups = Mathf.CeilToInt(groundInstances / 64f);
+            int groups = Mathf.CeilToInt(groundInstances / (float)ScatterGroupSize);
             scatterCompute.Dispatch(_scatterKernel, groups, 1, 1);
             digBuf?.Release();
 
@@ -1142,17 +1142,17 @@ namespace UltimateDestructibleLandscape
                 int drawCount = d.instanceCount;
                 if (doLod)
                 {
-                    float dist = d.worldBounds.SqrDistance(camPos);
-                    if (dist > cullSq || (useFrustum && !GeometryUtility.TestPlanesAABB(_frustumPlanes, d.worldBounds)))
+                    float distSq = d.worldBounds.SqrDistance(camPos);
+                    if (distSq > cullSq || (useFrustum && !GeometryUtility.TestPlanesAABB(_frustumPlanes, d.worldBounds)))
                     {
                         continue;
                     }
 
-                    if (dist > halfSq)
+                    if (distSq > halfSq)
                     {
                         drawCount = Mathf.Max(1, Mathf.RoundToInt(d.instanceCount * lodFarDensity));
                     }
-                    else if (dist > fullSq)
+                    else if (distSq > fullSq)
                     {
                         drawCount = Mathf.Max(1, d.instanceCount / 2);
                     }
